@@ -1,0 +1,231 @@
+// Stand-in for the WebView2 package's CoreWebView2: one headless Chromium page, driven through PuppeteerSharp.
+using System.Text.RegularExpressions;
+using PuppeteerSharp;
+
+namespace Microsoft.Web.WebView2.Core;
+
+public class CoreWebView2
+{
+    // The page side of web messages, as WebView2 gives it: window.chrome.webview. A window that the page
+    // opens is asked for first, so that a handled request never opens one.
+    private const string WebViewScript = """
+        (() => {
+          const webview = new EventTarget();
+          webview.postMessage = data => __webviewPostMessage(JSON.stringify(data));
+          (window.chrome ??= {}).webview = webview;
+          window.open = url => { __webviewNewWindow(new URL(url ?? '', location.href).href); return null; };
+        })();
+        """;
+
+    private readonly IBrowser _browser;
+    private readonly IPage _page;
+    private readonly List<Regex> _filters = [];
+    private readonly Dictionary<string, string> _virtualHosts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Lock _lock = new();
+    private Task _commands = Task.CompletedTask;
+    private string? _navigating;
+
+    private CoreWebView2(IBrowser browser, IPage page)
+    {
+        _browser = browser;
+        _page = page;
+    }
+
+    public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
+
+    public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+
+    public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
+
+    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+
+    public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
+
+    public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed;
+
+    public CoreWebView2Settings Settings { get; } = new();
+
+    public uint BrowserProcessId => (uint)_browser.Process.Id;
+
+    internal static async Task<CoreWebView2> CreateAsync(IBrowser browser, IPage page)
+    {
+        var webView = new CoreWebView2(browser, page);
+        await page.ExposeFunctionAsync<string, bool>("__webviewPostMessage", json =>
+        {
+            webView.WebMessageReceived?.Invoke(webView, new(json));
+            return true;
+        });
+        await page.ExposeFunctionAsync<string, bool>("__webviewNewWindow", uri =>
+        {
+            var requested = new CoreWebView2NewWindowRequestedEventArgs(uri);
+            webView.NewWindowRequested?.Invoke(webView, requested);
+            if (!requested.Handled)
+            {
+                _ = browser.NewPageAsync().ContinueWith(opened => opened.Result.GoToAsync(uri), TaskScheduler.Default);
+            }
+
+            return true;
+        });
+        await page.EvaluateExpressionOnNewDocumentAsync(WebViewScript);
+        await page.SetRequestInterceptionAsync(true);
+        page.Request += (_, e) => _ = webView.OnRequestAsync(e.Request);
+        page.Error += (_, _) => webView.OnProcessFailed(CoreWebView2ProcessFailedKind.RenderProcessExited,
+            CoreWebView2ProcessFailedReason.Crashed, 0);
+        return webView;
+    }
+
+    public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath,
+        CoreWebView2HostResourceAccessKind accessKind) => _virtualHosts[hostName] = Path.GetFullPath(folderPath);
+
+    public void Navigate(string uri)
+    {
+        var starting = new CoreWebView2NavigationStartingEventArgs(uri);
+        NavigationStarting?.Invoke(this, starting);
+        if (starting.Cancel)
+        {
+            return;
+        }
+
+        // Its request must not raise NavigationStarting a second time.
+        _navigating = uri;
+        Send(async page =>
+        {
+            CoreWebView2NavigationCompletedEventArgs completed;
+            try
+            {
+                var status = (int)(await page.GoToAsync(uri)).Status;
+                completed = new(status < 400, status, CoreWebView2WebErrorStatus.Unknown);
+            }
+            catch (NavigationException)
+            {
+                completed = new(false, 0, CoreWebView2WebErrorStatus.CannotConnect);
+            }
+
+            NavigationCompleted?.Invoke(this, completed);
+        });
+    }
+
+    // Every filter here is for all resource contexts, the only one that the player asks for.
+    public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) =>
+        _filters.Add(new Regex("^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$"));
+
+    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
+        _page.EvaluateExpressionOnNewDocumentAsync(javaScript).ContinueWith(t => t.Result.Identifier, TaskScheduler.Default);
+
+    public void PostWebMessageAsJson(string webMessageAsJson) => Send(page => page.EvaluateExpressionAsync(
+        $"window.chrome.webview.dispatchEvent(new MessageEvent('message', {{ data: {webMessageAsJson} }}))"));
+
+    public async Task<bool> TrySuspendAsync()
+    {
+        try
+        {
+            await Send(page => page.Client.SendAsync("Page.setWebLifecycleState", new { state = "frozen" }));
+            return true;
+        }
+        catch (PuppeteerException)
+        {
+            return false;
+        }
+    }
+
+    public void Resume() => Send(page => page.Client.SendAsync("Page.setWebLifecycleState", new { state = "active" }));
+
+    public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
+    {
+        var type = imageFormat == CoreWebView2CapturePreviewImageFormat.Png ? ScreenshotType.Png : ScreenshotType.Jpeg;
+        byte[] image = [];
+        await Send(async page => image = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = type }));
+        await imageStream.WriteAsync(image);
+    }
+
+    public void OpenDevToolsWindow()
+    {
+        // No window headless: the address to open DevTools on instead.
+        if (Settings.AreDevToolsEnabled)
+        {
+            var browser = new Uri(_browser.WebSocketEndpoint);
+            Console.Error.WriteLine($"DevTools: ws://{browser.Authority}/devtools/page/{_page.MainFrame.Id}");
+        }
+    }
+
+    /// <summary>
+    /// Queues a command for the page after those before it, so that the caller never blocks and the page
+    /// sees the commands in the caller's order.
+    /// </summary>
+    internal Task Send(Func<IPage, Task> command)
+    {
+        using (_lock.EnterScope())
+        {
+            return _commands = _commands.ContinueWith(_ => command(_page), TaskScheduler.Default).Unwrap();
+        }
+    }
+
+    internal void CloseBrowser() => _ = _browser.CloseAsync();
+
+    internal void OnProcessFailed(CoreWebView2ProcessFailedKind kind, CoreWebView2ProcessFailedReason reason, int exitCode) =>
+        ProcessFailed?.Invoke(this, new(kind, reason, exitCode));
+
+    private async Task OnRequestAsync(IRequest request)
+    {
+        var uri = request.Url;
+        if (request.IsNavigationRequest && request.Frame == _page.MainFrame && Interlocked.Exchange(ref _navigating, null) != uri)
+        {
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri);
+            NavigationStarting?.Invoke(this, starting);
+            if (starting.Cancel)
+            {
+                await request.AbortAsync(RequestAbortErrorCode.Aborted);
+                return;
+            }
+        }
+
+        var requested = new CoreWebView2WebResourceRequestedEventArgs(new(uri));
+        if (_filters.Any(filter => filter.IsMatch(uri)))
+        {
+            WebResourceRequested?.Invoke(this, requested);
+        }
+
+        if ((requested.Response ?? FromFolder(new Uri(uri))) is not { } response)
+        {
+            await request.ContinueAsync();
+            return;
+        }
+
+        using var body = new MemoryStream();
+        await response.Content.CopyToAsync(body);
+        await response.Content.DisposeAsync();
+        await request.RespondAsync(new ResponseData
+        {
+            Status = (System.Net.HttpStatusCode)response.StatusCode,
+            BodyData = body.ToArray(),
+            Headers = response.Headers.Split("\r\n", StringSplitOptions.RemoveEmptyEntries)
+                .Select(line => line.Split(':', 2))
+                .ToDictionary(pair => pair[0].Trim(), object (pair) => pair[1].Trim()),
+        });
+    }
+
+    /// <summary>Answers a request on a mapped virtual host from its folder; null for any other address.</summary>
+    private CoreWebView2WebResourceResponse? FromFolder(Uri uri)
+    {
+        if (uri.Scheme != "https" || !_virtualHosts.TryGetValue(uri.Host, out var folder))
+        {
+            return null;
+        }
+
+        var path = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
+        if (!path.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(path))
+        {
+            return new(Stream.Null, 404, "Not Found", "");
+        }
+
+        var contentType = Path.GetExtension(path).ToLowerInvariant() switch
+        {
+            ".html" => "text/html",
+            ".js" => "text/javascript",
+            ".css" => "text/css",
+            ".svg" => "image/svg+xml",
+            _ => "application/octet-stream",
+        };
+        return new(File.OpenRead(path), 200, "OK", $"Content-Type: {contentType}");
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for the WebView2 package's controller: headless Chromium has no window, so the page's viewport
+// takes the bounds and the parent window is only kept.
+using System.Drawing;
+using PuppeteerSharp;
+
+namespace Microsoft.Web.WebView2.Core;
+
+public class CoreWebView2Controller
+{
+    private readonly IntPtr _parentWindow;
+
+    internal CoreWebView2Controller(IntPtr parentWindow, CoreWebView2 webView)
+    {
+        _parentWindow = parentWindow;
+        CoreWebView2 = webView;
+    }
+
+    public CoreWebView2 CoreWebView2 { get; }
+
+    public Rectangle Bounds
+    {
+        get;
+        set
+        {
+            field = value;
+            CoreWebView2.Send(page => page.SetViewportAsync(new ViewPortOptions { Width = value.Width, Height = value.Height }));
+        }
+    }
+
+    public bool IsVisible { get; set; } = true;
+
+    public Color DefaultBackgroundColor
+    {
+        get;
+        set
+        {
+            field = value;
+            CoreWebView2.Send(page => page.Client.SendAsync("Emulation.setDefaultBackgroundColorOverride",
+                new { color = new { r = value.R, g = value.G, b = value.B, a = value.A / 255.0 } }));
+        }
+    }
+
+    internal bool IsClosed { get; private set; }
+
+    public void Close()
+    {
+        IsClosed = true;
+        CoreWebView2.CloseBrowser();
+    }
+
+    public void NotifyParentWindowPositionChanged()
+    {
+    }
+}
