@@ -1,0 +1,198 @@
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging.Abstractions;
+using Wallpaper.Core;
+using Wallpaper.Player.Web;
+using Xunit;
+
+namespace Wallpaper.Tests;
+
+/// <summary>
+/// Plays a small wallpaper in headless Chromium through the WebView2 stand-in. The page paints what it sees of
+/// window.wallpaper: red is the target fps; green 0 running, 100 paused, 200 paused after a freeze; blue 255
+/// when the bridge's size is the viewport's.
+/// </summary>
+public sealed class WebWallpaperRendererTests : IDisposable
+{
+    private const string Page = """
+        <body><script>
+        let frozen = false;
+        const paint = () => {
+          const w = window.wallpaper;
+          frozen &&= w.paused;
+          const sized = w.width === innerWidth && w.height === innerHeight ? 255 : 0;
+          document.body.style.background = `rgb(${w.targetFps},${w.paused ? (frozen ? 200 : 100) : 0},${sized})`;
+        };
+        document.addEventListener('freeze', () => frozen = true);
+        document.addEventListener('resume', paint);
+        for (const name of ['wallpaperchange', 'resize', 'load']) addEventListener(name, paint);
+        </script></body>
+        """;
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("wallpaper-").FullName;
+
+    public WebWallpaperRendererTests() => File.WriteAllText(Path.Combine(_folder, "index.html"), Page);
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Fact]
+    public async Task StartLoadsTheEntryAndAFailedStartFaultsAndRethrows()
+    {
+        var renderer = await StartAsync();
+        Assert.Equal(RendererState.Ready, renderer.State);
+        Assert.Equal(Color.FromArgb(30, 0, 255), await CaptureColorAsync(renderer));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => StartAsync(renderer));
+        await renderer.StopAsync();
+
+        File.Delete(Path.Combine(_folder, "index.html"));
+        var failed = NewRenderer();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => StartAsync(failed));
+        Assert.Equal(RendererState.Faulted, failed.State);
+    }
+
+    [Fact]
+    public async Task PauseTellsThePageAndSuspendFreezesItUntilResume()
+    {
+        var renderer = await StartAsync();
+        foreach (var (mode, paused) in new[] { (PauseMode.Pause, 100), (PauseMode.Suspend, 200) })
+        {
+            await renderer.PauseAsync(mode);
+            Assert.Equal(paused, (await CaptureColorAsync(renderer)).G);
+            await renderer.ResumeAsync();
+            Assert.Equal(0, (await CaptureColorAsync(renderer)).G);
+        }
+
+        await renderer.StopAsync();
+    }
+
+    [Fact]
+    public async Task CaptureIsCutToThePartOnTheSurface()
+    {
+        var renderer = await StartAsync(content: new PixelRect(-100, 0, 400, 300));
+        using var frame = await CaptureAsync(renderer);
+        Assert.Equal(new Size(300, 300), frame.Size);
+        await renderer.StopAsync();
+    }
+
+    [Fact]
+    public async Task LayoutAndOptionsReachThePage()
+    {
+        var renderer = await StartAsync();
+        renderer.SetLayout(new PixelSize(320, 200), null);
+        renderer.ApplyOptions(new PlaybackOptions(45));
+        using var frame = await CaptureAsync(renderer);
+        Assert.Equal(new Size(320, 200), frame.Size);
+        Assert.Equal(Color.FromArgb(45, 0, 255), Opaque(frame.GetPixel(10, 10)));
+        await renderer.StopAsync();
+    }
+
+    [Fact]
+    public async Task StopEndsTheBrowserProcess()
+    {
+        var profile = Path.Combine(_folder, "profile");
+        var renderer = await StartAsync(new WebRendererOptions { UserDataFolder = profile });
+        Assert.NotEmpty(BrowserProcesses.Using(profile));
+        await renderer.StopAsync();
+        Assert.Equal(RendererState.Stopped, renderer.State);
+        Assert.Empty(BrowserProcesses.Using(profile));
+    }
+
+    [Fact]
+    public async Task AKilledBrowserFaultsOnce()
+    {
+        var profile = Path.Combine(_folder, "profile");
+        var renderer = await StartAsync(new WebRendererOptions { UserDataFolder = profile });
+        var faults = 0;
+        renderer.Faulted += (_, _) => Interlocked.Increment(ref faults);
+        BrowserProcesses.Using(profile)[0].Kill();
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        Assert.Equal(1, faults);
+        Assert.Equal(RendererState.Faulted, renderer.State);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task StatsAreReportedOnlyWhenEnabled(bool reportStats)
+    {
+        var renderer = await StartAsync(new WebRendererOptions { ReportStats = reportStats });
+        var fps = new TaskCompletionSource<int>();
+        renderer.StatsReceived += (_, stats) => fps.TrySetResult(stats.Fps);
+        var first = await Task.WhenAny(fps.Task, Task.Delay(TimeSpan.FromSeconds(3)));
+        await renderer.StopAsync();
+        Assert.Equal(reportStats, first == fps.Task && await fps.Task > 0);
+    }
+
+    [Fact]
+    public async Task ThePageStaysInsideItsFolder()
+    {
+        // A server on this machine that the page tries to reach three ways; no request may arrive.
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var address = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
+        port.Stop();
+        using var server = new HttpListener { Prefixes = { address + "/" } };
+        server.Start();
+        var requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                (await server.GetContextAsync()).Response.Close();
+                Interlocked.Increment(ref requests);
+            }
+        });
+        File.AppendAllText(Path.Combine(_folder, "index.html"), $$"""
+            <script>setTimeout(() => {
+              fetch('{{address}}/fetch').catch(() => {});
+              window.open('{{address}}/window');
+              location.href = '{{address}}/navigate';
+            }, 200);</script>
+            """);
+        var renderer = await StartAsync();
+        await Task.Delay(TimeSpan.FromSeconds(1.5));
+        Assert.Equal(Color.FromArgb(30, 0, 255), await CaptureColorAsync(renderer));
+        Assert.Equal(0, requests);
+        await renderer.StopAsync();
+    }
+
+    private static WebWallpaperRenderer NewRenderer(WebRendererOptions? options = null) =>
+        new(options ?? new WebRendererOptions(), NullLogger<WebWallpaperRenderer>.Instance);
+
+    private async Task<WebWallpaperRenderer> StartAsync(WebRendererOptions? options = null, PixelRect? content = null)
+    {
+        var renderer = NewRenderer(options);
+        await StartAsync(renderer, content);
+        return renderer;
+    }
+
+    private Task StartAsync(WebWallpaperRenderer renderer, PixelRect? content = null) => renderer.StartAsync(
+        new Surface(0x1234, new PixelSize(400, 300)), new WallpaperSource(_folder, "index.html"), new PlaybackOptions(30), content);
+
+    private static async Task<Bitmap> CaptureAsync(WebWallpaperRenderer renderer) =>
+        new(new MemoryStream(Assert.IsType<byte[]>(await renderer.CaptureFrameAsync())));
+
+    private static async Task<Color> CaptureColorAsync(WebWallpaperRenderer renderer)
+    {
+        using var frame = await CaptureAsync(renderer);
+        return Opaque(frame.GetPixel(10, 10));
+    }
+
+    private static Color Opaque(Color color) => Color.FromArgb(color.R, color.G, color.B);
+
+    private sealed record Surface(nint Handle, PixelSize Size) : IRenderSurface;
+}
+
+public sealed class WebContentRulesTests
+{
+    [Fact]
+    public void EntryUriEscapesEachSegmentOfTheRelativePath() =>
+        Assert.Equal("https://wallpaper.example/my%20scenes/a%23b.html", WebContentRules.EntryUri(@"my scenes\a#b.html"));
+
+    [Theory]
+    [InlineData("https://wallpaper.example/scene/index.html", true)]
+    [InlineData("http://wallpaper.example/index.html", false)]
+    [InlineData("https://wallpaper.example.org/index.html", false)]
+    public void OnlyTheWallpaperHostIsAllowed(string uri, bool allowed) => Assert.Equal(allowed, WebContentRules.IsAllowed(uri));
+}
