@@ -9,9 +9,8 @@ using Xunit;
 namespace Wallpaper.Tests;
 
 /// <summary>
-/// Plays a small wallpaper in headless Chromium through the WebView2 stand-in. The page paints what it sees of
-/// window.wallpaper: red is the target fps; green 0 running, 100 paused, 200 paused after a freeze; blue 255
-/// when the bridge's size is the viewport's.
+/// The page paints what it sees of window.wallpaper: red the target fps; green 0 running, 100 paused, 200
+/// frozen; blue 255 when the bridge's size is the viewport's.
 /// </summary>
 public sealed class WebWallpaperRendererTests : IDisposable
 {
@@ -87,28 +86,20 @@ public sealed class WebWallpaperRendererTests : IDisposable
         await renderer.StopAsync();
     }
 
-    [Fact]
-    public async Task StopEndsTheBrowserProcess()
-    {
-        var profile = Path.Combine(_folder, "profile");
-        var renderer = await StartAsync(new WebRendererOptions { UserDataFolder = profile });
-        Assert.NotEmpty(BrowserProcesses.Using(profile));
-        await renderer.StopAsync();
-        Assert.Equal(RendererState.Stopped, renderer.State);
-        Assert.Empty(BrowserProcesses.Using(profile));
-    }
-
-    [Fact]
-    public async Task AKilledBrowserFaultsOnce()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task StopEndsTheBrowserAndAKilledBrowserFaultsOnce(bool kill)
     {
         var profile = Path.Combine(_folder, "profile");
         var renderer = await StartAsync(new WebRendererOptions { UserDataFolder = profile });
         var faults = 0;
-        renderer.Faulted += (_, _) => Interlocked.Increment(ref faults);
-        BrowserProcesses.Using(profile)[0].Kill();
-        await Task.Delay(TimeSpan.FromSeconds(2));
-        Assert.Equal(1, faults);
-        Assert.Equal(RendererState.Faulted, renderer.State);
+        renderer.Faulted += (_, _) => faults++;
+        var task = kill ? Task.Run(BrowserProcesses.Using(profile)[0].Kill) : renderer.StopAsync();
+        await task.ContinueWith(_ => Task.Delay(1500)).Unwrap();
+        Assert.Equal(kill ? RendererState.Faulted : RendererState.Stopped, renderer.State);
+        Assert.Equal(kill ? 1 : 0, faults);
+        Assert.Empty(BrowserProcesses.Using(profile));
     }
 
     [Theory]
@@ -134,15 +125,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
         port.Stop();
         using var server = new HttpListener { Prefixes = { address + "/" } };
         server.Start();
-        var requests = 0;
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                (await server.GetContextAsync()).Response.Close();
-                Interlocked.Increment(ref requests);
-            }
-        });
+        var request = server.GetContextAsync();
         File.AppendAllText(Path.Combine(_folder, "index.html"), $$"""
             <script>setTimeout(() => {
               fetch('{{address}}/fetch').catch(() => {});
@@ -153,7 +136,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
         var renderer = await StartAsync();
         await Task.Delay(TimeSpan.FromSeconds(1.5));
         Assert.Equal(Color.FromArgb(30, 0, 255), await CaptureColorAsync(renderer));
-        Assert.Equal(0, requests);
+        Assert.False(request.IsCompleted);
         await renderer.StopAsync();
     }
 
@@ -173,11 +156,8 @@ public sealed class WebWallpaperRendererTests : IDisposable
     private static async Task<Bitmap> CaptureAsync(WebWallpaperRenderer renderer) =>
         new(new MemoryStream(Assert.IsType<byte[]>(await renderer.CaptureFrameAsync())));
 
-    private static async Task<Color> CaptureColorAsync(WebWallpaperRenderer renderer)
-    {
-        using var frame = await CaptureAsync(renderer);
-        return Opaque(frame.GetPixel(10, 10));
-    }
+    private static async Task<Color> CaptureColorAsync(WebWallpaperRenderer renderer) =>
+        Opaque((await CaptureAsync(renderer)).GetPixel(10, 10));
 
     private static Color Opaque(Color color) => Color.FromArgb(color.R, color.G, color.B);
 

@@ -10,6 +10,43 @@ internal struct POINT
 }
 
 [StructLayout(LayoutKind.Sequential)]
+internal struct RECT
+{
+    public int Left;
+    public int Top;
+    public int Right;
+    public int Bottom;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct WNDCLASSEXW
+{
+    public uint cbSize;
+    public uint style;
+    public delegate* unmanaged<nint, uint, nint, nint, nint> lpfnWndProc;
+    public int cbClsExtra;
+    public int cbWndExtra;
+    public nint hInstance;
+    public nint hIcon;
+    public nint hCursor;
+    public nint hbrBackground;
+    public char* lpszMenuName;
+    public char* lpszClassName;
+    public nint hIconSm;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct MSG
+{
+    public nint hwnd;
+    public uint message;
+    public nint wParam;
+    public nint lParam;
+    public uint time;
+    public POINT pt;
+}
+
+[StructLayout(LayoutKind.Sequential)]
 internal unsafe struct MONITORINFOEXW
 {
     /// <summary>
@@ -82,6 +119,8 @@ internal static class Win32
     public const uint WM_TIMER = 0x0113;
     public const uint WM_DISPLAYCHANGE = 0x007E;
     public const uint WM_NCDESTROY = 0x0082;
+    public const uint WM_QUIT = 0x0012;
+    public const uint WM_APP = 0x8000;
 
     public const int MA_NOACTIVATE = 3;
 
