@@ -3,16 +3,13 @@ using Wallpaper.DesktopHost.Interop;
 
 namespace Wallpaper.DesktopHost;
 
-/// <summary>
-/// The desktop's wallpaper layer: <paramref name="Parent"/> is the window that the wallpaper surface goes into,
-/// behind <paramref name="DefView"/>, the desktop icons' folder view.
-/// </summary>
+/// <summary>The desktop's wallpaper layer: the surface's parent, and the icons' view that it stays behind.</summary>
 internal sealed record DesktopLayer(DesktopLayoutKind Layout, nint Parent, nint DefView)
 {
     /// <summary>Asks Progman to create the WorkerW window that wallpapers are drawn in.</summary>
     private const uint SpawnWorkerW = 0x052C;
 
-    /// <summary>Finds the layer in either layout; null, logged, when there is no desktop shell to find it in.</summary>
+    /// <summary>Finds the layer in either layout; null, logged, without a desktop shell.</summary>
     public static DesktopLayer? Find(ILogger logger)
     {
         var progman = NativeMethods.FindWindow("Progman", null);
@@ -39,11 +36,6 @@ internal sealed record DesktopLayer(DesktopLayoutKind Layout, nint Parent, nint 
             }
 
             layer = new(DesktopLayoutKind.SeparateWorkerW, NativeMethods.GetWindow(workerW, Win32.GW_HWNDNEXT), defView);
-            if (layer.Parent == 0)
-            {
-                logger.LogError("The desktop shell has no wallpaper WorkerW behind its icons");
-                return null;
-            }
         }
 
         logger.LogInformation("Desktop layout {Layout}, wallpaper parent 0x{Parent:X}", layer.Layout, layer.Parent);

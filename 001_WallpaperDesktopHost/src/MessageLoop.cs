@@ -4,8 +4,8 @@ using Wallpaper.DesktopHost.Interop;
 namespace Wallpaper.DesktopHost;
 
 /// <summary>
-/// The Win32 message loop of the thread that creates it, and a SynchronizationContext that posts into it:
-/// WebView2 objects must be used on the thread that made them.
+/// The creating thread's Win32 message loop, and a SynchronizationContext that posts into it: WebView2
+/// objects must be used on the thread that made them.
 /// </summary>
 internal sealed class MessageLoop : SynchronizationContext
 {

@@ -7,7 +7,6 @@ namespace Wallpaper.DesktopHost;
 
 internal static class Program
 {
-    /// <summary>Puts a web wallpaper on the desktop behind the icons until Ctrl+C, the shell or a fault ends it.</summary>
     private static int Main(string[] args)
     {
         if (args.Length is < 1 or > 2)

@@ -26,7 +26,7 @@ internal sealed class WallpaperSurface : Win32Window, IRenderSurface
         NativeMethods.ShowWindow(Handle, Win32.SW_SHOWNA);
     }
 
-    /// <summary>Raised when something else, such as a restarting shell, destroyed the surface.</summary>
+    /// <summary>Raised when the shell destroyed the surface.</summary>
     public event EventHandler? DestroyedExternally;
 
     public PixelSize Size =>

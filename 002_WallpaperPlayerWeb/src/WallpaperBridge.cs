@@ -8,9 +8,8 @@ namespace Wallpaper.Player.Web;
 internal sealed record BridgeState(bool EditMode, int Width, int Height, int TargetFps);
 
 /// <summary>
-/// How the host and the wallpaper page talk: the page reads <c>window.wallpaper</c> and hears each change
-/// as a <c>wallpaperchange</c> event whose detail holds the changed fields; with stats on, it posts its
-/// frame rate back about once a second.
+/// How the host and the page talk: the page reads <c>window.wallpaper</c> and hears each change as a
+/// <c>wallpaperchange</c> event; with stats on, it posts its frame rate about once a second.
 /// </summary>
 internal sealed class WallpaperBridge(CoreWebView2 webView, BridgeState state, ILogger logger)
 {
@@ -50,7 +49,7 @@ internal sealed class WallpaperBridge(CoreWebView2 webView, BridgeState state, I
 
         await webView.AddScriptToExecuteOnDocumentCreatedAsync(
             Script.Replace("__STATE__", initial).Replace("__STATS__", reportStats ? "true" : "false"));
-        logger.LogInformation("Wallpaper bridge installed with {State}, stats {ReportStats}", state, reportStats);
+        logger.LogDebug("Wallpaper bridge installed with {State}", state);
     }
 
     public void SetPaused(bool paused) => Post(new { paused });

@@ -24,7 +24,7 @@ internal sealed class WebContentPolicy(CoreWebView2 webView, CoreWebView2Environ
         if (!WebContentRules.IsAllowed(e.Uri))
         {
             e.Cancel = true;
-            logger.LogWarning("Blocked a navigation to {Uri} outside the wallpaper (T053)", e.Uri);
+            logger.LogWarning("Blocked a navigation to {Uri} (T053)", e.Uri);
         }
     }
 
@@ -33,7 +33,7 @@ internal sealed class WebContentPolicy(CoreWebView2 webView, CoreWebView2Environ
         if (!WebContentRules.IsAllowed(e.Request.Uri))
         {
             e.Response = environment.CreateWebResourceResponse(Stream.Null, 403, "Forbidden", "");
-            logger.LogWarning("Blocked a request for {Uri} outside the wallpaper (T053)", e.Request.Uri);
+            logger.LogWarning("Blocked a request for {Uri} (T053)", e.Request.Uri);
         }
     }
 

@@ -1,6 +1,6 @@
 namespace Wallpaper.Core;
 
-/// <summary>A wallpaper's folder and the file in it that a renderer opens first.</summary>
+/// <summary>A wallpaper's folder and the file in it that opens first.</summary>
 public sealed record WallpaperSource(string FolderPath, string EntryFile);
 
 public sealed record PlaybackOptions(int TargetFps);
@@ -11,10 +11,7 @@ public readonly record struct PixelRect(int X, int Y, int Width, int Height);
 
 public enum PauseMode
 {
-    /// <summary>The wallpaper is told to pause and stays visible.</summary>
     Pause,
-
-    /// <summary>The wallpaper is hidden and frozen as well.</summary>
     Suspend,
 }
 

@@ -6,14 +6,15 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2
 {
-    // The page side of web messages, as WebView2 gives it: window.chrome.webview. A window that the page
-    // opens is asked for first, so that a handled request never opens one.
+    // The page side of web messages, as WebView2 gives it, and window.open asking first.
     private const string WebViewScript = """
         (() => {
           const webview = new EventTarget();
           webview.postMessage = data => __webviewPostMessage(JSON.stringify(data));
           (window.chrome ??= {}).webview = webview;
-          window.open = url => { __webviewNewWindow(new URL(url ?? '', location.href).href); return null; };
+          const open = window.open;
+          window.open = (url, ...rest) => __webviewNewWindow(new URL(url ?? '', location.href).href).then(
+            allowed => allowed && open(url, ...rest)) && null;
         })();
         """;
 
@@ -23,7 +24,6 @@ public class CoreWebView2
     private readonly Dictionary<string, string> _virtualHosts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Lock _lock = new();
     private Task _commands = Task.CompletedTask;
-    private string? _navigating;
 
     private CoreWebView2(IBrowser browser, IPage page)
     {
@@ -59,12 +59,7 @@ public class CoreWebView2
         {
             var requested = new CoreWebView2NewWindowRequestedEventArgs(uri);
             webView.NewWindowRequested?.Invoke(webView, requested);
-            if (!requested.Handled)
-            {
-                _ = browser.NewPageAsync().ContinueWith(opened => opened.Result.GoToAsync(uri), TaskScheduler.Default);
-            }
-
-            return true;
+            return !requested.Handled;
         });
         await page.EvaluateExpressionOnNewDocumentAsync(WebViewScript);
         await page.SetRequestInterceptionAsync(true);
@@ -77,35 +72,24 @@ public class CoreWebView2
     public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath,
         CoreWebView2HostResourceAccessKind accessKind) => _virtualHosts[hostName] = Path.GetFullPath(folderPath);
 
-    public void Navigate(string uri)
+    /// <summary>Its request raises NavigationStarting; a cancelled navigation completes unsuccessfully.</summary>
+    public void Navigate(string uri) => Send(async page =>
     {
-        var starting = new CoreWebView2NavigationStartingEventArgs(uri);
-        NavigationStarting?.Invoke(this, starting);
-        if (starting.Cancel)
+        CoreWebView2NavigationCompletedEventArgs completed;
+        try
         {
-            return;
+            var status = (int)(await page.GoToAsync(uri)).Status;
+            completed = new(status < 400, status, CoreWebView2WebErrorStatus.Unknown);
+        }
+        catch (NavigationException)
+        {
+            completed = new(false, 0, CoreWebView2WebErrorStatus.CannotConnect);
         }
 
-        // Its request must not raise NavigationStarting a second time.
-        _navigating = uri;
-        Send(async page =>
-        {
-            CoreWebView2NavigationCompletedEventArgs completed;
-            try
-            {
-                var status = (int)(await page.GoToAsync(uri)).Status;
-                completed = new(status < 400, status, CoreWebView2WebErrorStatus.Unknown);
-            }
-            catch (NavigationException)
-            {
-                completed = new(false, 0, CoreWebView2WebErrorStatus.CannotConnect);
-            }
+        NavigationCompleted?.Invoke(this, completed);
+    });
 
-            NavigationCompleted?.Invoke(this, completed);
-        });
-    }
-
-    // Every filter here is for all resource contexts, the only one that the player asks for.
+    // For all resource contexts, the only one that the player asks for.
     public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) =>
         _filters.Add(new Regex("^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$"));
 
@@ -132,9 +116,9 @@ public class CoreWebView2
 
     public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
     {
-        var type = imageFormat == CoreWebView2CapturePreviewImageFormat.Png ? ScreenshotType.Png : ScreenshotType.Jpeg;
+        // PNG, the only format that the player asks for.
         byte[] image = [];
-        await Send(async page => image = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = type }));
+        await Send(async page => image = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = ScreenshotType.Png }));
         await imageStream.WriteAsync(image);
     }
 
@@ -148,10 +132,7 @@ public class CoreWebView2
         }
     }
 
-    /// <summary>
-    /// Queues a command for the page after those before it, so that the caller never blocks and the page
-    /// sees the commands in the caller's order.
-    /// </summary>
+    /// <summary>Queues a command for the page: the caller never blocks, and the page keeps the caller's order.</summary>
     internal Task Send(Func<IPage, Task> command)
     {
         using (_lock.EnterScope())
@@ -168,7 +149,7 @@ public class CoreWebView2
     private async Task OnRequestAsync(IRequest request)
     {
         var uri = request.Url;
-        if (request.IsNavigationRequest && request.Frame == _page.MainFrame && Interlocked.Exchange(ref _navigating, null) != uri)
+        if (request.IsNavigationRequest && request.Frame == _page.MainFrame)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
@@ -218,14 +199,8 @@ public class CoreWebView2
             return new(Stream.Null, 404, "Not Found", "");
         }
 
-        var contentType = Path.GetExtension(path).ToLowerInvariant() switch
-        {
-            ".html" => "text/html",
-            ".js" => "text/javascript",
-            ".css" => "text/css",
-            ".svg" => "image/svg+xml",
-            _ => "application/octet-stream",
-        };
-        return new(File.OpenRead(path), 200, "OK", $"Content-Type: {contentType}");
+        // Chromium sniffs other types; a stylesheet must say what it is.
+        var contentType = Path.GetExtension(path) == ".css" ? "text/css" : "";
+        return new(File.OpenRead(path), 200, "OK", contentType == "" ? "" : $"Content-Type: {contentType}");
     }
 }

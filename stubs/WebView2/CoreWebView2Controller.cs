@@ -1,5 +1,4 @@
-// Stand-in for the WebView2 package's controller: headless Chromium has no window, so the page's viewport
-// takes the bounds and the parent window is only kept.
+// Stand-in for the WebView2 controller: headless, the page's viewport takes the bounds; the parent is kept.
 using System.Drawing;
 using PuppeteerSharp;
 

@@ -1,6 +1,5 @@
-// Stand-in for the WebView2 package's Microsoft.Web.WebView2.Core on Linux, where the WebView2 runtime does
-// not exist: the page runs in Debian's headless Chromium, driven through PuppeteerSharp. Only the members
-// that the player calls are here, under the real package's names.
+// Stand-in for the WebView2 package on Linux, where its runtime does not exist: the page runs in Debian's
+// headless Chromium through PuppeteerSharp. Only what the player calls, under the real names.
 using System.Diagnostics;
 using PuppeteerSharp;
 
@@ -23,7 +22,6 @@ public class CoreWebView2Environment
 
     public static string GetAvailableBrowserVersionString(string? browserExecutableFolder = null)
     {
-        // Prints "Chromium <version> built on ...".
         using var process = Process.Start(new ProcessStartInfo(ChromiumPath, "--version") { RedirectStandardOutput = true })!;
         var version = process.StandardOutput.ReadToEnd().Split(' ')[1];
         process.WaitForExit();
@@ -33,7 +31,7 @@ public class CoreWebView2Environment
     public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
         string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
     {
-        // As root on a closed network Chromium needs no sandbox and none of its background connections.
+        // As root on a closed network: no sandbox, no background connections.
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
         {
             ExecutablePath = ChromiumPath,

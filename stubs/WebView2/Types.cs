@@ -1,5 +1,4 @@
-// Stand-in for the WebView2 package's settings, event arguments and enums: only what the player uses,
-// under the real names and values.
+// Stand-in for WebView2's settings, event arguments and enums: what the player uses, real names and values.
 namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2Settings
@@ -9,70 +8,33 @@ public class CoreWebView2Settings
     public bool AreDefaultContextMenusEnabled { get; set; } = true;
 }
 
-public class CoreWebView2WebResourceRequest(string uri)
+public record CoreWebView2WebResourceRequest(string Uri);
+
+public record CoreWebView2WebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase, string Headers);
+
+public record CoreWebView2NavigationStartingEventArgs(string Uri)
 {
-    public string Uri { get; set; } = uri;
-}
-
-public class CoreWebView2WebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
-{
-    internal Stream Content { get; } = content;
-
-    internal int StatusCode { get; } = statusCode;
-
-    public string ReasonPhrase { get; set; } = reasonPhrase;
-
-    internal string Headers { get; } = headers;
-}
-
-public class CoreWebView2NavigationStartingEventArgs(string uri) : EventArgs
-{
-    public string Uri { get; } = uri;
-
     public bool Cancel { get; set; }
 }
 
-public class CoreWebView2NavigationCompletedEventArgs(bool isSuccess, int httpStatusCode, CoreWebView2WebErrorStatus webErrorStatus) : EventArgs
+public record CoreWebView2NavigationCompletedEventArgs(bool IsSuccess, int HttpStatusCode, CoreWebView2WebErrorStatus WebErrorStatus);
+
+public record CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest Request)
 {
-    public bool IsSuccess { get; } = isSuccess;
-
-    public int HttpStatusCode { get; } = httpStatusCode;
-
-    public CoreWebView2WebErrorStatus WebErrorStatus { get; } = webErrorStatus;
-}
-
-public class CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest request) : EventArgs
-{
-    public CoreWebView2WebResourceRequest Request { get; } = request;
-
     public CoreWebView2WebResourceResponse? Response { get; set; }
 }
 
-public class CoreWebView2NewWindowRequestedEventArgs(string uri) : EventArgs
+public record CoreWebView2NewWindowRequestedEventArgs(string Uri)
 {
-    public string Uri { get; } = uri;
-
     public bool Handled { get; set; }
 }
 
-public class CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson) : EventArgs
-{
-    public string WebMessageAsJson { get; } = webMessageAsJson;
-}
+public record CoreWebView2WebMessageReceivedEventArgs(string WebMessageAsJson);
 
-public class CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind kind, CoreWebView2ProcessFailedReason reason, int exitCode) : EventArgs
-{
-    public CoreWebView2ProcessFailedKind ProcessFailedKind { get; } = kind;
+public record CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind ProcessFailedKind,
+    CoreWebView2ProcessFailedReason Reason, int ExitCode);
 
-    public CoreWebView2ProcessFailedReason Reason { get; } = reason;
-
-    public int ExitCode { get; } = exitCode;
-}
-
-public class CoreWebView2BrowserProcessExitedEventArgs(CoreWebView2BrowserProcessExitKind kind) : EventArgs
-{
-    public CoreWebView2BrowserProcessExitKind BrowserProcessExitKind { get; } = kind;
-}
+public record CoreWebView2BrowserProcessExitedEventArgs(CoreWebView2BrowserProcessExitKind BrowserProcessExitKind);
 
 public enum CoreWebView2BrowserProcessExitKind
 {
@@ -111,5 +73,4 @@ public enum CoreWebView2WebResourceContext
 public enum CoreWebView2CapturePreviewImageFormat
 {
     Png = 0,
-    Jpeg = 1,
 }

@@ -1,6 +1,5 @@
-/* Stand-in for user32 and kernel32 on Linux (built as libuser32.so and libkernel32.so): a window table, one
- * message queue and a stand-in shell, Progman with its icon view, that makes the wallpaper layer in the layout
- * that STANDIN_DESKTOP_LAYOUT names ("progman", else a separate WorkerW). The last error is errno. */
+/* Stand-in for user32 and kernel32 on Linux: a window table, one message queue and a stand-in shell that makes
+ * the wallpaper layer in the layout that STANDIN_DESKTOP_LAYOUT names. The last error is errno. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
@@ -12,7 +11,6 @@
 #include <unistd.h>
 
 typedef intptr_t (*WNDPROC)(intptr_t, uint32_t, intptr_t, intptr_t);
-typedef struct { int32_t left, top, right, bottom; } RECT;
 typedef struct { intptr_t hwnd; uint32_t message; intptr_t wParam, lParam; uint32_t time; int32_t x, y; } MSG;
 typedef struct {
     uint32_t cbSize, style; WNDPROC proc; int32_t clsExtra, wndExtra;
@@ -51,8 +49,7 @@ static struct window *find(intptr_t hwnd) {
 static intptr_t handle(struct window *w) { return w ? w - windows + FIRST_HANDLE : 0; }
 
 static intptr_t send(intptr_t hwnd, uint32_t message, intptr_t wParam, intptr_t lParam) {
-    struct window *w = find(hwnd);
-    return w && w->proc ? w->proc(hwnd, message, wParam, lParam) : 0;
+    return find(hwnd) && find(hwnd)->proc ? find(hwnd)->proc(hwnd, message, wParam, lParam) : 0;
 }
 
 /* The child of parent nearest to `order`, below it or (backwards) above it. */
@@ -132,9 +129,9 @@ intptr_t GetWindow(intptr_t hwnd, uint32_t relation) {
     return handle(sibling(w->parent, w->order, relation == GW_HWNDPREV)); /* else GW_HWNDNEXT */
 }
 
-int GetClientRect(intptr_t hwnd, RECT *rect) {
+int GetClientRect(intptr_t hwnd, int32_t rect[4]) {
     struct window *w = find(hwnd);
-    if (w) *rect = (RECT){ 0, 0, w->width, w->height };
+    if (w) rect[0] = rect[1] = 0, rect[2] = w->width, rect[3] = w->height;
     return w != NULL;
 }
 
@@ -150,15 +147,12 @@ int SetWindowPos(intptr_t hwnd, intptr_t insert_after, int32_t x, int32_t y, int
 
 int ShowWindow(intptr_t hwnd, int32_t command) {
     struct window *w = find(hwnd);
-    int was_visible = w && w->visible;
-    if (w) w->visible = command != 0;
-    return was_visible;
+    return w ? w->visible = command != 0 : 0;
 }
 
 int SetLayeredWindowAttributes(intptr_t hwnd, uint32_t key, uint8_t alpha, uint32_t flags) {
     struct window *w = find(hwnd);
-    if (w) w->alpha = alpha;
-    return w != NULL;
+    return w ? w->alpha = alpha : 0;
 }
 
 intptr_t SendMessageTimeoutW(intptr_t hwnd, uint32_t message, intptr_t wParam, intptr_t lParam, uint32_t flags,
@@ -194,9 +188,7 @@ static int post(uint32_t message, intptr_t wParam, intptr_t lParam) {
     return room;
 }
 
-int PostThreadMessageW(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) {
-    return post(message, wParam, lParam);
-}
+int PostThreadMessageW(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) { return post(message, wParam, lParam); }
 
 void PostQuitMessage(int32_t code) { post(WM_QUIT, code, 0); }
 

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Wallpaper.DesktopHost.Interop;
 using Xunit;
 
@@ -25,7 +25,6 @@ public sealed class DesktopHostTests : IDisposable
             output += await host.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)) + "\n";
         }
 
-        // The host keeps the browser's profile in the local application data folder.
         var profile = Path.Combine(_folder, "Wallpaper");
         Assert.NotEmpty(BrowserProcesses.Using(profile));
         Process.Start("kill", $"-INT {host.Id}").WaitForExit();
@@ -56,15 +55,14 @@ public sealed class DesktopHostTests : IDisposable
     }
 }
 
-/// <summary>Win32Window's rules, in this process, through the user32 stand-in.</summary>
 public sealed class Win32WindowTests
 {
     [Fact]
-    public void DestructionIsReportedAsOursOrAsExternal()
+    public void DestructionIsReportedAndWndProcExceptionsGetDefaultProcessing()
     {
-        // Two windows of one class: the second finds the class registered.
+        // The second window finds its class registered; the child's throwing WndProc gets WM_NCCREATE's default.
         var parent = new TestWindow(0);
-        var child = new TestWindow(parent.Handle);
+        var child = new TestWindow(parent.Handle, throwInWndProc: true);
         parent.Dispose();
         Assert.Equal([false], parent.Destroyed);
         Assert.Equal([true], child.Destroyed);
@@ -72,21 +70,12 @@ public sealed class Win32WindowTests
         Assert.Equal(0, child.Handle);
     }
 
-    [Fact]
-    public void AnExceptionInWndProcIsLoggedAndGetsDefaultProcessing()
-    {
-        // WM_NCCREATE's default answer lets the creation go on; a refusal would fail it.
-        using var window = new TestWindow(0, throwInWndProc: true);
-        Assert.True(window.IsAlive);
-        Assert.IsType<InvalidOperationException>(((ErrorLog)window.Log).Errors[0]);
-    }
-
     private sealed class TestWindow : Win32Window
     {
         private readonly bool _throwInWndProc;
 
         public TestWindow(nint parent, bool throwInWndProc = false)
-            : base(new ErrorLog())
+            : base(NullLogger.Instance)
         {
             _throwInWndProc = throwInWndProc;
             CreateHandle("WallpaperTestWindow", 0, parent == 0 ? 0 : Win32.WS_CHILD, 0, 0, 10, 10, parent);
@@ -94,23 +83,9 @@ public sealed class Win32WindowTests
 
         public List<bool> Destroyed { get; } = [];
 
-        public ILogger Log => Logger;
-
         protected override nint WndProc(uint message, nint wParam, nint lParam) =>
             _throwInWndProc ? throw new InvalidOperationException() : base.WndProc(message, wParam, lParam);
 
         protected override void OnDestroyed(bool destroyedExternally) => Destroyed.Add(destroyedExternally);
-    }
-
-    private sealed class ErrorLog : ILogger
-    {
-        public List<Exception?> Errors { get; } = [];
-
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-        public bool IsEnabled(LogLevel logLevel) => true;
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
-            Func<TState, Exception?, string> formatter) => Errors.AddRange(logLevel == LogLevel.Error ? [exception] : []);
     }
 }

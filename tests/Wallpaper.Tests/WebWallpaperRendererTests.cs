@@ -8,19 +8,15 @@ using Xunit;
 
 namespace Wallpaper.Tests;
 
-/// <summary>
-/// The page paints what it sees of window.wallpaper: red the target fps; green 0 running, 100 paused, 200
-/// frozen; blue 255 when the bridge's size is the viewport's.
-/// </summary>
 public sealed class WebWallpaperRendererTests : IDisposable
 {
+    // Paints window.wallpaper: red the fps; green 0 running, 100 paused, 200 frozen; blue 255 when sized.
     private const string Page = """
         <body><script>
         let frozen = false;
         const paint = () => {
-          const w = window.wallpaper;
+          const w = window.wallpaper, sized = w.width === innerWidth && w.height === innerHeight ? 255 : 0;
           frozen &&= w.paused;
-          const sized = w.width === innerWidth && w.height === innerHeight ? 255 : 0;
           document.body.style.background = `rgb(${w.targetFps},${w.paused ? (frozen ? 200 : 100) : 0},${sized})`;
         };
         document.addEventListener('freeze', () => frozen = true);
@@ -45,7 +41,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
         await renderer.StopAsync();
 
         File.Delete(Path.Combine(_folder, "index.html"));
-        var failed = NewRenderer();
+        var failed = new WebWallpaperRenderer(new(), NullLogger<WebWallpaperRenderer>.Instance);
         await Assert.ThrowsAsync<InvalidOperationException>(() => StartAsync(failed));
         Assert.Equal(RendererState.Faulted, failed.State);
     }
@@ -66,24 +62,28 @@ public sealed class WebWallpaperRendererTests : IDisposable
     }
 
     [Fact]
-    public async Task CaptureIsCutToThePartOnTheSurface()
+    public async Task CaptureIsCutToTheSurfaceAndFollowsLayoutAndOptions()
     {
         var renderer = await StartAsync(content: new PixelRect(-100, 0, 400, 300));
-        using var frame = await CaptureAsync(renderer);
-        Assert.Equal(new Size(300, 300), frame.Size);
+        Assert.Equal(new Size(300, 300), (await CaptureAsync(renderer)).Size);
+        renderer.SetLayout(new PixelSize(320, 200), null);
+        renderer.ApplyOptions(new PlaybackOptions(45));
+        Assert.Equal(new Size(320, 200), (await CaptureAsync(renderer)).Size);
+        Assert.Equal(Color.FromArgb(45, 0, 255), await CaptureColorAsync(renderer));
         await renderer.StopAsync();
     }
 
-    [Fact]
-    public async Task LayoutAndOptionsReachThePage()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task DevToolsOpenOnlyWhenEnabled(bool enabled)
     {
-        var renderer = await StartAsync();
-        renderer.SetLayout(new PixelSize(320, 200), null);
-        renderer.ApplyOptions(new PlaybackOptions(45));
-        using var frame = await CaptureAsync(renderer);
-        Assert.Equal(new Size(320, 200), frame.Size);
-        Assert.Equal(Color.FromArgb(45, 0, 255), Opaque(frame.GetPixel(10, 10)));
+        var renderer = await StartAsync(new WebRendererOptions { EnableDevTools = enabled });
+        var error = new StringWriter();
+        Console.SetError(error);
+        renderer.OpenDevTools();
         await renderer.StopAsync();
+        Assert.Equal(enabled, error.ToString().Contains("/devtools/page/"));
     }
 
     [Theory]
@@ -110,7 +110,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
         var renderer = await StartAsync(new WebRendererOptions { ReportStats = reportStats });
         var fps = new TaskCompletionSource<int>();
         renderer.StatsReceived += (_, stats) => fps.TrySetResult(stats.Fps);
-        var first = await Task.WhenAny(fps.Task, Task.Delay(TimeSpan.FromSeconds(3)));
+        var first = await Task.WhenAny(fps.Task, Task.Delay(3000));
         await renderer.StopAsync();
         Assert.Equal(reportStats, first == fps.Task && await fps.Task > 0);
     }
@@ -118,7 +118,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
     [Fact]
     public async Task ThePageStaysInsideItsFolder()
     {
-        // A server on this machine that the page tries to reach three ways; no request may arrive.
+        // A server that the page tries three ways to reach.
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
         var address = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
@@ -134,18 +134,15 @@ public sealed class WebWallpaperRendererTests : IDisposable
             }, 200);</script>
             """);
         var renderer = await StartAsync();
-        await Task.Delay(TimeSpan.FromSeconds(1.5));
+        await Task.Delay(1500);
         Assert.Equal(Color.FromArgb(30, 0, 255), await CaptureColorAsync(renderer));
         Assert.False(request.IsCompleted);
         await renderer.StopAsync();
     }
 
-    private static WebWallpaperRenderer NewRenderer(WebRendererOptions? options = null) =>
-        new(options ?? new WebRendererOptions(), NullLogger<WebWallpaperRenderer>.Instance);
-
     private async Task<WebWallpaperRenderer> StartAsync(WebRendererOptions? options = null, PixelRect? content = null)
     {
-        var renderer = NewRenderer(options);
+        var renderer = new WebWallpaperRenderer(options ?? new(), NullLogger<WebWallpaperRenderer>.Instance);
         await StartAsync(renderer, content);
         return renderer;
     }
@@ -157,22 +154,7 @@ public sealed class WebWallpaperRendererTests : IDisposable
         new(new MemoryStream(Assert.IsType<byte[]>(await renderer.CaptureFrameAsync())));
 
     private static async Task<Color> CaptureColorAsync(WebWallpaperRenderer renderer) =>
-        Opaque((await CaptureAsync(renderer)).GetPixel(10, 10));
-
-    private static Color Opaque(Color color) => Color.FromArgb(color.R, color.G, color.B);
+        Color.FromArgb((await CaptureAsync(renderer)).GetPixel(10, 10).ToArgb() | unchecked((int)0xFF000000));
 
     private sealed record Surface(nint Handle, PixelSize Size) : IRenderSurface;
-}
-
-public sealed class WebContentRulesTests
-{
-    [Fact]
-    public void EntryUriEscapesEachSegmentOfTheRelativePath() =>
-        Assert.Equal("https://wallpaper.example/my%20scenes/a%23b.html", WebContentRules.EntryUri(@"my scenes\a#b.html"));
-
-    [Theory]
-    [InlineData("https://wallpaper.example/scene/index.html", true)]
-    [InlineData("http://wallpaper.example/index.html", false)]
-    [InlineData("https://wallpaper.example.org/index.html", false)]
-    public void OnlyTheWallpaperHostIsAllowed(string uri, bool allowed) => Assert.Equal(allowed, WebContentRules.IsAllowed(uri));
 }

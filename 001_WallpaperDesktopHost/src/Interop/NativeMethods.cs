@@ -40,16 +40,13 @@ internal static partial class NativeMethods
     public static partial bool GetClientRect(nint hwnd, out RECT rect);
 
     [LibraryImport("user32")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool SetWindowPos(nint hwnd, nint insertAfter, int x, int y, int cx, int cy, uint flags);
+    public static partial int SetWindowPos(nint hwnd, nint insertAfter, int x, int y, int cx, int cy, uint flags);
 
     [LibraryImport("user32")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool ShowWindow(nint hwnd, int command);
+    public static partial int ShowWindow(nint hwnd, int command);
 
     [LibraryImport("user32")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool SetLayeredWindowAttributes(nint hwnd, uint colorKey, byte alpha, uint flags);
+    public static partial int SetLayeredWindowAttributes(nint hwnd, uint colorKey, byte alpha, uint flags);
 
     [LibraryImport("user32", EntryPoint = "GetMessageW")]
     public static partial int GetMessage(out MSG message, nint hwnd, uint filterMin, uint filterMax);
@@ -58,8 +55,7 @@ internal static partial class NativeMethods
     public static partial nint DispatchMessage(in MSG message);
 
     [LibraryImport("user32", EntryPoint = "PostThreadMessageW")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static partial bool PostThreadMessage(uint threadId, uint message, nint wParam, nint lParam);
+    public static partial int PostThreadMessage(uint threadId, uint message, nint wParam, nint lParam);
 
     [LibraryImport("user32")]
     public static partial void PostQuitMessage(int exitCode);
