@@ -89,7 +89,7 @@ public class CoreWebView2
         NavigationCompleted?.Invoke(this, completed);
     });
 
-    // For all resource contexts, the only one that the player asks for.
+    // All resource contexts, the player's only one.
     public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) =>
         _filters.Add(new Regex("^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$"));
 
@@ -116,7 +116,7 @@ public class CoreWebView2
 
     public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)
     {
-        // PNG, the only format that the player asks for.
+        // PNG, the player's only format.
         byte[] image = [];
         await Send(async page => image = await page.ScreenshotDataAsync(new ScreenshotOptions { Type = ScreenshotType.Png }));
         await imageStream.WriteAsync(image);
@@ -124,7 +124,7 @@ public class CoreWebView2
 
     public void OpenDevToolsWindow()
     {
-        // No window headless: the address to open DevTools on instead.
+        // Headless has no window: the DevTools address instead.
         if (Settings.AreDevToolsEnabled)
         {
             var browser = new Uri(_browser.WebSocketEndpoint);

@@ -55,14 +55,14 @@ public class CoreWebView2Environment
 
     private void OnProcessExited()
     {
-        var closed = _controller?.IsClosed ?? false;
         if (_controller is { IsClosed: false })
         {
             _controller.CoreWebView2.OnProcessFailed(CoreWebView2ProcessFailedKind.BrowserProcessExited,
                 CoreWebView2ProcessFailedReason.Unexpected, _browser.Process.ExitCode);
         }
 
-        BrowserProcessExited?.Invoke(this, new(closed ? CoreWebView2BrowserProcessExitKind.Normal : CoreWebView2BrowserProcessExitKind.Failed));
+        BrowserProcessExited?.Invoke(this, new(_controller is { IsClosed: true }
+            ? CoreWebView2BrowserProcessExitKind.Normal : CoreWebView2BrowserProcessExitKind.Failed));
     }
 }
 

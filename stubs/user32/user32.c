@@ -188,7 +188,9 @@ static int post(uint32_t message, intptr_t wParam, intptr_t lParam) {
     return room;
 }
 
-int PostThreadMessageW(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) { return post(message, wParam, lParam); }
+int PostThreadMessageW(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) {
+    return post(message, wParam, lParam);
+}
 
 void PostQuitMessage(int32_t code) { post(WM_QUIT, code, 0); }
 

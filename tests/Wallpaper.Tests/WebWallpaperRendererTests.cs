@@ -95,7 +95,9 @@ public sealed class WebWallpaperRendererTests : IDisposable
         var renderer = await StartAsync(new WebRendererOptions { UserDataFolder = profile });
         var faults = 0;
         renderer.Faulted += (_, _) => faults++;
-        var task = kill ? Task.Run(BrowserProcesses.Using(profile)[0].Kill) : renderer.StopAsync();
+        var task = kill
+            ? Task.Run(() => Array.ForEach(BrowserProcesses.Using(profile), process => process.Kill()))
+            : renderer.StopAsync();
         await task.ContinueWith(_ => Task.Delay(1500)).Unwrap();
         Assert.Equal(kill ? RendererState.Faulted : RendererState.Stopped, renderer.State);
         Assert.Equal(kill ? 1 : 0, faults);
