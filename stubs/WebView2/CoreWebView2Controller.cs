@@ -1,4 +1,4 @@
-// Stand-in for the WebView2 controller: headless, the page's viewport takes the bounds; the parent is kept.
+// Stand-in for the WebView2 controller: headless, the page's viewport takes the bounds.
 using System.Drawing;
 using PuppeteerSharp;
 
@@ -6,13 +6,7 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2Controller
 {
-    private readonly IntPtr _parentWindow;
-
-    internal CoreWebView2Controller(IntPtr parentWindow, CoreWebView2 webView)
-    {
-        _parentWindow = parentWindow;
-        CoreWebView2 = webView;
-    }
+    internal CoreWebView2Controller(CoreWebView2 webView) => CoreWebView2 = webView;
 
     public CoreWebView2 CoreWebView2 { get; }
 

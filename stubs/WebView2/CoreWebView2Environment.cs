@@ -20,7 +20,7 @@ public class CoreWebView2Environment
 
     public event EventHandler<CoreWebView2BrowserProcessExitedEventArgs>? BrowserProcessExited;
 
-    public static string GetAvailableBrowserVersionString(string? browserExecutableFolder = null)
+    public static string GetAvailableBrowserVersionString()
     {
         using var process = Process.Start(new ProcessStartInfo(ChromiumPath, "--version") { RedirectStandardOutput = true })!;
         var version = process.StandardOutput.ReadToEnd().Split(' ')[1];
@@ -28,8 +28,8 @@ public class CoreWebView2Environment
         return version;
     }
 
-    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
-        string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
+    public static async Task<CoreWebView2Environment> CreateAsync(string? userDataFolder = null,
+        CoreWebView2EnvironmentOptions? options = null)
     {
         // As root on a closed network: no sandbox, no background connections.
         var browser = await Puppeteer.LaunchAsync(new LaunchOptions
@@ -47,7 +47,7 @@ public class CoreWebView2Environment
     {
         // Headless Chromium starts with one blank page: the control's.
         var page = (await _browser.PagesAsync())[0];
-        return _controller = new CoreWebView2Controller(ParentWindow, await CoreWebView2.CreateAsync(_browser, page));
+        return _controller = new CoreWebView2Controller(await CoreWebView2.CreateAsync(_browser, page));
     }
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase,

@@ -18,13 +18,13 @@ typedef struct {
 } WNDCLASSEXW;
 
 enum { NAME = 64, FIRST_HANDLE = 0x100 /* past HWND_BOTTOM */, WM_CREATE = 0x1, WM_DESTROY = 0x2, WM_QUIT = 0x12,
-       WM_NCCREATE = 0x81, WM_NCDESTROY = 0x82, GW_HWNDPREV = 3, GW_CHILD = 5, SWP_NOSIZE = 1, SWP_NOMOVE = 2 };
+       WM_NCCREATE = 0x81, WM_NCDESTROY = 0x82, GW_HWNDPREV = 3, GW_CHILD = 5, SWP_NOSIZE = 1 };
 
 static struct { char16_t name[NAME]; WNDPROC proc; } classes[64];
 static int class_count;
 static struct window {
     int used; char16_t cls[NAME], title[NAME]; WNDPROC proc;
-    uint32_t style, ex_style; int32_t x, y, width, height; intptr_t parent; int visible; uint8_t alpha;
+    int32_t width, height; intptr_t parent;
     double order; /* z-order among siblings: a smaller order is nearer the top */
 } windows[256];
 static double next_order;
@@ -66,7 +66,7 @@ static struct window *sibling(intptr_t parent, double order, int backwards) {
 static struct window *create(const char16_t *cls, const char16_t *title, intptr_t parent) {
     struct window *w = windows;
     while (w->used) w++;
-    *w = (struct window){ .used = 1, .width = 1920, .height = 1080, .parent = parent, .alpha = 255, .order = ++next_order };
+    *w = (struct window){ .used = 1, .width = 1920, .height = 1080, .parent = parent, .order = ++next_order };
     copy(w->cls, cls);
     copy(w->title, title);
     return w;
@@ -102,8 +102,7 @@ intptr_t CreateWindowExW(uint32_t ex_style, const char16_t *cls, const char16_t 
     if (c == class_count) return errno = 1407 /* ERROR_CANNOT_FIND_WND_CLASS */, 0;
     struct window *w = create(cls, title, parent);
     intptr_t hwnd = handle(w);
-    w->proc = classes[c].proc, w->style = style, w->ex_style = ex_style;
-    w->x = x, w->y = y, w->width = width, w->height = height;
+    w->proc = classes[c].proc, w->width = width, w->height = height;
     /* As on Windows, a window procedure that refuses WM_NCCREATE fails the creation. */
     if (!send(hwnd, WM_NCCREATE, 0, 0)) return DestroyWindow(hwnd), 0;
     send(hwnd, WM_CREATE, 0, 0);
@@ -140,20 +139,14 @@ int SetWindowPos(intptr_t hwnd, intptr_t insert_after, int32_t x, int32_t y, int
     if (!w) return 0;
     if (after && after != w && after->parent == w->parent)
         w->order = (next = sibling(after->parent, after->order, 0)) ? (after->order + next->order) / 2 : after->order + 1;
-    if (!(flags & SWP_NOMOVE)) w->x = x, w->y = y;
     if (!(flags & SWP_NOSIZE)) w->width = cx, w->height = cy;
     return 1;
 }
 
-int ShowWindow(intptr_t hwnd, int32_t command) {
-    struct window *w = find(hwnd);
-    return w ? w->visible = command != 0 : 0;
-}
+/* Nothing is drawn, so visibility and alpha are not kept. */
+int ShowWindow(intptr_t hwnd, int32_t command) { return 0; }
 
-int SetLayeredWindowAttributes(intptr_t hwnd, uint32_t key, uint8_t alpha, uint32_t flags) {
-    struct window *w = find(hwnd);
-    return w ? w->alpha = alpha : 0;
-}
+int SetLayeredWindowAttributes(intptr_t hwnd, uint32_t key, uint8_t alpha, uint32_t flags) { return IsWindow(hwnd); }
 
 intptr_t SendMessageTimeoutW(intptr_t hwnd, uint32_t message, intptr_t wParam, intptr_t lParam, uint32_t flags,
                              uint32_t timeout, intptr_t *result) {
