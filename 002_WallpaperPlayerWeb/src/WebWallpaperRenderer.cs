@@ -224,9 +224,9 @@ public sealed class WebWallpaperRenderer : IWallpaperRenderer
         }
         finally
         {
-            // Rechecks the fields because StopAsync may have cleared them while the capture was
-            // awaited.
-            if (wasSuspended && _controller is not null && _webView is not null)
+            // Rechecks the fields because StopAsync may have cleared them, or ResumeAsync resumed
+            // the page, while the capture was awaited.
+            if (wasSuspended && _suspended && _controller is not null && _webView is not null)
             {
                 _controller.IsVisible = false;
                 await _webView.TrySuspendAsync();

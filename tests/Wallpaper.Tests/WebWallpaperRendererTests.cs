@@ -58,6 +58,14 @@ public sealed class WebWallpaperRendererTests : IDisposable
             Assert.Equal(0, (await CaptureColorAsync(renderer)).G);
         }
 
+        // Resumed while a suspended page is being captured: the capture must not freeze it again.
+        await renderer.PauseAsync(PauseMode.Suspend);
+        var capture = renderer.CaptureFrameAsync();
+        await renderer.ResumeAsync();
+        await capture;
+        await renderer.PauseAsync(PauseMode.Pause);
+        Assert.Equal(100, (await CaptureColorAsync(renderer)).G);
+
         await renderer.StopAsync();
     }
 
