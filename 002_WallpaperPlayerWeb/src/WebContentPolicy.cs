@@ -4,7 +4,7 @@ using Microsoft.Web.WebView2.Core;
 namespace Wallpaper.Player.Web;
 
 /// <summary>
-/// Enforces T053: the wallpaper folder is the control's whole world. No other origin is navigated or
+/// Keeps the wallpaper folder the control's whole world: no other origin is navigated or
 /// fetched, no window is opened, and DevTools exist only when asked for.
 /// </summary>
 internal sealed class WebContentPolicy(CoreWebView2 webView, CoreWebView2Environment environment, ILogger logger)
@@ -24,7 +24,7 @@ internal sealed class WebContentPolicy(CoreWebView2 webView, CoreWebView2Environ
         if (!WebContentRules.IsAllowed(e.Uri))
         {
             e.Cancel = true;
-            logger.LogWarning("Blocked a navigation to {Uri} (T053)", e.Uri);
+            logger.LogWarning("Blocked a navigation to {Uri}", e.Uri);
         }
     }
 
@@ -33,13 +33,13 @@ internal sealed class WebContentPolicy(CoreWebView2 webView, CoreWebView2Environ
         if (!WebContentRules.IsAllowed(e.Request.Uri))
         {
             e.Response = environment.CreateWebResourceResponse(Stream.Null, 403, "Forbidden", "");
-            logger.LogWarning("Blocked a request for {Uri} (T053)", e.Request.Uri);
+            logger.LogWarning("Blocked a request for {Uri}", e.Request.Uri);
         }
     }
 
     private void OnNewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
     {
         e.Handled = true;
-        logger.LogWarning("Blocked a new window for {Uri} (T053)", e.Uri);
+        logger.LogWarning("Blocked a new window for {Uri}", e.Uri);
     }
 }

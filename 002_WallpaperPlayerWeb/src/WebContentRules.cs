@@ -1,6 +1,6 @@
 namespace Wallpaper.Player.Web;
 
-/// <summary>The addresses of the wallpaper's virtual host, the only origin a wallpaper may use (T053).</summary>
+/// <summary>The addresses of the wallpaper's virtual host, the only origin a wallpaper may use.</summary>
 internal static class WebContentRules
 {
     private const string HostName = "wallpaper.example";

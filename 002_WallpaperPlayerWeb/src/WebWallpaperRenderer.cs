@@ -7,13 +7,12 @@ using Wallpaper.Core;
 namespace Wallpaper.Player.Web;
 
 /// <summary>
-/// Plays a web wallpaper with a WebView2 control parented to the active wallpaper surface
-/// (T044).
+/// Plays a web wallpaper with a WebView2 control parented to the active wallpaper surface.
 ///
 /// One control, one navigation: the wallpaper entry file and anything it references are
 /// served from a virtual host name mapped onto the wallpaper folder; no other origin is
-/// ever navigated (T053), and the control is a plain child window, never the shell's
-/// desktop-background host (constraints.md).
+/// ever navigated, and the control is a plain child window, never the shell's
+/// desktop-background host.
 ///
 /// Pausing tells the page to pause and, on the suspend path, also hides the control and calls
 /// WebView2's real suspend API; a refused suspend simply leaves the (hidden) page running.
@@ -94,7 +93,7 @@ public sealed class WebWallpaperRenderer : IWallpaperRenderer
             cancellationToken.ThrowIfCancellationRequested();
 
             // The control is attached to the desktop wallpaper level, but it is a child of the
-            // wallpaper surface, never the shell's desktop-background host (constraints.md).
+            // wallpaper surface, never the shell's desktop-background host.
             // Default background color keeps the letterbox bars black rather than the WebView2
             // default white.
             _controller.DefaultBackgroundColor = Color.Black;
@@ -119,7 +118,7 @@ public sealed class WebWallpaperRenderer : IWallpaperRenderer
             await _bridge.InstallAsync(reportStats: _options.ReportStats);
 
             // The wallpaper folder is the control's entire world: one fixed virtual host name,
-            // mapped onto package content as read-only. Nothing else is ever navigated (T053).
+            // mapped onto package content as read-only. Nothing else is ever navigated.
             _webView.SetVirtualHostNameToFolderMapping(
                 "wallpaper.example",
                 source.FolderPath,
