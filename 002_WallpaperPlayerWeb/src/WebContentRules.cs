@@ -3,7 +3,7 @@ namespace Wallpaper.Player.Web;
 /// <summary>The addresses of the wallpaper's virtual host, the only origin a wallpaper may use.</summary>
 internal static class WebContentRules
 {
-    private const string HostName = "wallpaper.example";
+    public const string HostName = "wallpaper.example";
 
     /// <summary>The address of <paramref name="entryFile"/>, a path relative to the wallpaper folder.</summary>
     public static string EntryUri(string entryFile) =>

@@ -120,7 +120,7 @@ public sealed class WebWallpaperRenderer : IWallpaperRenderer
             // The wallpaper folder is the control's entire world: one fixed virtual host name,
             // mapped onto package content as read-only. Nothing else is ever navigated.
             _webView.SetVirtualHostNameToFolderMapping(
-                "wallpaper.example",
+                WebContentRules.HostName,
                 source.FolderPath,
                 CoreWebView2HostResourceAccessKind.Deny);
 
